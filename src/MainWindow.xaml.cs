@@ -301,8 +301,8 @@ public partial class MainWindow : Window
                 $"Downloading speech model {p.PercentComplete:0.0}% ({mb:0} / {totalMb:0} MB) — {p.CurrentFile}");
         });
 
-        // The token is also passed to Task.Run; if it is cancelled before the task starts, the
-        // body and its finally are skipped, and modelDownloadCts stays set.
+        // The token goes to the download only, not to Task.Run, so even a cancel before the task
+        // starts runs the finally and clears modelDownloadCts.
         _ = Task.Run(async () =>
         {
             try
@@ -341,7 +341,7 @@ public partial class MainWindow : Window
                     modelDownloadCts = null;
                 });
             }
-        }, ct);
+        });
     }
 
     public void CancelModelDownload() => modelDownloadCts?.Cancel();
@@ -528,15 +528,17 @@ public partial class MainWindow : Window
 
                 try
                 {
+                    long recordedSampleCount;
                     lock (recorderLock)
                     {
-                        // On the live path recordedSamples is never filled, so this snapshot is
-                        // empty and the logged length is 0 s.
+                        // On the live path recordedSamples is never filled, so the length comes
+                        // from the WAV writer, which every path fills: 16-bit mono, 2 bytes a sample.
                         recordedSnapshot = recordedSamples.ToArray();
+                        recordedSampleCount = (writer?.Length ?? 0) / 2;
                     }
 
                     // Sample count over 16000 gives seconds, e.g. 48000 samples is 3.0 s.
-                    var elapsedSeconds = recordedSnapshot.Length / (double)SampleRate;
+                    var elapsedSeconds = recordedSampleCount / (double)SampleRate;
                     // Invoke, not BeginInvoke: this handler can run off the UI thread, and the
                     // timer must stop before the status text changes.
                     Dispatcher.Invoke(() =>
@@ -545,7 +547,7 @@ public partial class MainWindow : Window
                         UpdateUiState(RecorderStatus.Stopping, $"Transcribing {elapsedSeconds:0.0} s of audio...");
                     });
                     LogInfo("Beginning final decode.",
-                        ("samples", recordedSnapshot.Length.ToString()),
+                        ("samples", recordedSampleCount.ToString()),
                         ("seconds", elapsedSeconds.ToString("0.00")));
 
                     if (stopException is null && finalizeFromVad)
@@ -836,8 +838,8 @@ public partial class MainWindow : Window
             return;
         }
 
-        // The choice is saved before the VAD download; if that download fails, liveEnabled is
-        // turned off in memory but not saved.
+        // The choice is saved before the VAD download; if that download fails, the choice is
+        // turned off and saved again.
         liveEnabled = !liveEnabled;
         ApplyLiveButtonStyle();
         PersistLivePreference();
@@ -871,6 +873,7 @@ public partial class MainWindow : Window
         {
             liveEnabled = false;
             ApplyLiveButtonStyle();
+            PersistLivePreference();
             UpdateUiState(RecorderStatus.Error, $"Couldn't get the VAD model: {ex.Message}");
             LogError("VAD model download failed.", ex);
         }

@@ -1,5 +1,6 @@
 namespace Scribe0_WinUI_App.Settings;
 
+using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Scribe0.Models;

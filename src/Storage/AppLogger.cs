@@ -1,6 +1,7 @@
 namespace Scribe0_WinUI_App.Storage;
 
 using System.Globalization;
+using System.IO;
 using System.Text;
 
 /// <summary>

@@ -1,5 +1,6 @@
 namespace Scribe0_WinUI_App.Storage;
 
+using System.IO;
 using Microsoft.Data.Sqlite;
 
 /// <summary>

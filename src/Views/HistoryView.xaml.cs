@@ -83,6 +83,8 @@ namespace Scribe0_WinUI_App.Views
             if (sender is not Button { Tag: Guid id })
                 return;
             App.Transcripts.Delete(id);
+            // Segments have no cascade from transcripts, so they are removed here too.
+            App.TranscriptSegments.DeleteForTranscript(id);
             // Reload after delete so allRows drops the row and the current search is re-applied.
             Reload();
         }

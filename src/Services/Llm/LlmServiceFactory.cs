@@ -1,5 +1,6 @@
 namespace Scribe0_WinUI_App.Services.Llm;
 
+using System.Net.Http;
 using Scribe0.Models;
 using Scribe0_WinUI_App.Storage;
 

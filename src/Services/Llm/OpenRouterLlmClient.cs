@@ -1,5 +1,6 @@
 namespace Scribe0_WinUI_App.Services.Llm;
 
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;

@@ -1,5 +1,6 @@
 namespace Scribe0_WinUI_App.Services.Speech;
 
+using System.IO;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 

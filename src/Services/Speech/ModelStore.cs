@@ -1,5 +1,8 @@
 namespace Scribe0_WinUI_App.Services.Speech;
 
+using System.IO;
+using System.Net.Http;
+
 /// <summary>
 /// One file of a model: its name in the model folder, where to download it from, and its size
 /// (used for progress until the server says otherwise).
