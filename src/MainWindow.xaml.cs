@@ -385,6 +385,9 @@ public partial class MainWindow : Window
             // A realtime session is created for every recording, even when offline-chunked mode
             // leaves it unused.
             realtimeSession = transcriber!.CreateRealtimeSession();
+            // A pending auto-save is flushed before the text is cleared, or it would save the
+            // cleared text into the bound version.
+            if (autoSaveTimer?.IsEnabled == true) FlushAutoSave();
             TranscriptTextBox.Text = string.Empty;
             lock (recorderLock)
             {
@@ -516,7 +519,9 @@ public partial class MainWindow : Window
                 }
             };
 
-            waveIn.RecordingStopped += (_, args) =>
+            // The device posts this handler to the UI thread; the final decode and the wait for
+            // the live consumer run on the thread pool so the window stays responsive.
+            waveIn.RecordingStopped += (_, args) => Task.Run(() =>
             {
                 string finalText = string.Empty;
                 Exception? stopException = args.Exception;
@@ -539,7 +544,7 @@ public partial class MainWindow : Window
 
                     // Sample count over 16000 gives seconds, e.g. 48000 samples is 3.0 s.
                     var elapsedSeconds = recordedSampleCount / (double)SampleRate;
-                    // Invoke, not BeginInvoke: this handler can run off the UI thread, and the
+                    // Invoke, not BeginInvoke: this handler runs off the UI thread, and the
                     // timer must stop before the status text changes.
                     Dispatcher.Invoke(() =>
                     {
@@ -669,7 +674,9 @@ public partial class MainWindow : Window
                         string transcript = finalizeFromVad ? vadTranscript.ToString() : finalText;
                         var replaced = ApplyTextReplacements(transcript);
                         UpdateUiState(RecorderStatus.Stopped, "Recording stopped.");
-                        TranscriptTextBox.Text = replaced;
+                        // Set without TextChanged's auto-save, which would write this text into
+                        // the version still bound from before the recording.
+                        SetTranscriptText(replaced);
                         LogInfo("Recording stopped successfully.", ("outputPath", currentOutputPath ?? string.Empty));
                         PersistTranscript(replaced);
                     }
@@ -679,7 +686,7 @@ public partial class MainWindow : Window
                         LogError("Recording stopped with error.", stopException);
                     }
                 });
-            };
+            });
 
             waveIn.StartRecording();
             recordingStartedAtUtc = DateTime.UtcNow;
@@ -1692,14 +1699,15 @@ public partial class MainWindow : Window
             return;
         }
 
-        // Versions come from the cached list, so any unsaved edit is already in it through
-        // FlushAutoSave.
+        // A pending auto-save is flushed first, while the edited version is still bound, so
+        // its edits are saved to it and to the cached list.
         var version = activeVersions.Find(v => v.Id == versionId);
         if (version is null)
         {
             return;
         }
 
+        if (autoSaveTimer?.IsEnabled == true) FlushAutoSave();
         activeVersionId = version.Id;
         SetTranscriptText(version.Body);
         RebuildVersionChips();

@@ -164,8 +164,8 @@ public sealed class PromptRepository
             SortOrder = reader.GetInt32(7),
             IsSystem = reader.GetInt32(8) == 1,
             IsStarred = reader.GetInt32(9) == 1,
-            CreatedAt = DateTime.Parse(reader.GetString(10)),
-            UpdatedAt = DateTime.Parse(reader.GetString(11))
+            CreatedAt = DateTime.Parse(reader.GetString(10), null, System.Globalization.DateTimeStyles.RoundtripKind),
+            UpdatedAt = DateTime.Parse(reader.GetString(11), null, System.Globalization.DateTimeStyles.RoundtripKind)
         };
     }
 }

@@ -166,8 +166,8 @@ public sealed class SnippetRepository
             Enabled = reader.GetInt32(4) == 1,
             SortOrder = reader.GetInt32(5),
             IsSystem = reader.GetInt32(6) == 1,
-            CreatedAt = DateTime.Parse(reader.GetString(7)),
-            UpdatedAt = DateTime.Parse(reader.GetString(8))
+            CreatedAt = DateTime.Parse(reader.GetString(7), null, System.Globalization.DateTimeStyles.RoundtripKind),
+            UpdatedAt = DateTime.Parse(reader.GetString(8), null, System.Globalization.DateTimeStyles.RoundtripKind)
         };
     }
 }

@@ -162,8 +162,8 @@ public sealed class TextReplacementRepository
             SortOrder = reader.GetInt32(4),
             IsSystem = reader.GetInt32(5) == 1,
             Description = reader.IsDBNull(6) ? null : reader.GetString(6),
-            CreatedAt = DateTime.Parse(reader.GetString(7)),
-            UpdatedAt = DateTime.Parse(reader.GetString(8))
+            CreatedAt = DateTime.Parse(reader.GetString(7), null, System.Globalization.DateTimeStyles.RoundtripKind),
+            UpdatedAt = DateTime.Parse(reader.GetString(8), null, System.Globalization.DateTimeStyles.RoundtripKind)
         };
     }
 }

@@ -39,7 +39,7 @@ public sealed class TranscriptRepository
                 new Transcript
                 {
                     Id = Guid.Parse(reader.GetString(0)),
-                    CreatedAt = DateTime.Parse(reader.GetString(1)),
+                    CreatedAt = DateTime.Parse(reader.GetString(1), null, System.Globalization.DateTimeStyles.RoundtripKind),
                     Model = reader.GetString(2)
                 });
         }
@@ -80,7 +80,7 @@ public sealed class TranscriptRepository
                     Transcript = new Transcript
                     {
                         Id = Guid.Parse(reader.GetString(0)),
-                        CreatedAt = DateTime.Parse(reader.GetString(1)),
+                        CreatedAt = DateTime.Parse(reader.GetString(1), null, System.Globalization.DateTimeStyles.RoundtripKind),
                         Model = reader.GetString(2)
                     },
                     LatestBody = reader.IsDBNull(3) ? string.Empty : reader.GetString(3),

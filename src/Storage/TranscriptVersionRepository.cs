@@ -107,7 +107,7 @@ public sealed class TranscriptVersionRepository
             Body = reader.GetString(4),
             PromptId = reader.IsDBNull(5) ? null : Guid.Parse(reader.GetString(5)),
             SortOrder = reader.GetInt32(6),
-            CreatedAt = DateTime.Parse(reader.GetString(7))
+            CreatedAt = DateTime.Parse(reader.GetString(7), null, System.Globalization.DateTimeStyles.RoundtripKind)
         };
     }
 }

@@ -54,7 +54,7 @@ namespace Scribe0_WinUI_App.Views
             EmptyHintText.Visibility = prompts.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
 
             // The star button's glyph depends on per-item state — fill it in once layout has run.
-            Dispatcher.BeginInvoke(new System.Action(() => RefreshStarGlyphs(prompts)));
+            Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new System.Action(() => RefreshStarGlyphs(prompts)));
         }
 
         // ── Editor wiring ──────────────────────────────────────────────────
