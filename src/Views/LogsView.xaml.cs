@@ -1,13 +1,6 @@
-using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Markup;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
-using System.Windows.Media.TextFormatting;
-using System.Windows.Threading;
-using Scribe0_WinUI_App;
 using System;
 using System.IO;
 using Scribe0_WinUI_App.Storage;

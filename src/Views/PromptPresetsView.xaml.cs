@@ -1,15 +1,8 @@
 using System.Collections.Generic;
-using System.CodeDom.Compiler;
-using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Markup;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
-using System.Windows.Media.TextFormatting;
 using System.Windows.Threading;
-using Scribe0_WinUI_App;
 using Scribe0_WinUI_App.Services.Llm;
 using System;
 using System.Globalization;
