@@ -1243,7 +1243,7 @@ public partial class MainWindow : Window
         // A new view is built on every selection; views do not keep state between visits.
         SettingsContentHost.Content = tag switch
         {
-            "prompts" => (object)new PromptPresetsView(),
+            "prompts" => new PromptPresetsView(),
             "snippets" => new SnippetsView(),
             "text-replacements" => new TextReplacementsView(),
             "appearance" => new AppearanceView(),
@@ -1384,7 +1384,8 @@ public partial class MainWindow : Window
 
     private async void EnhanceButton_Click(object sender, RoutedEventArgs e)
     {
-        // Capture the body once.
+        // The body is captured before the await so a failure can restore exactly what was
+        // enhanced.
         var body = TranscriptTextBox.Text;
         if (string.IsNullOrWhiteSpace(body))
         {
@@ -1395,9 +1396,6 @@ public partial class MainWindow : Window
         var prompt = ResolvePromptForEnhancement();
         var promptLabel = prompt?.Name ?? "default prompt";
         EnhanceButton.IsEnabled = false;
-        // The body is captured before the await so a failure can restore exactly what was
-        // enhanced.
-        var originalText = body;
         UpdateUiState(RecorderStatus.Idle, "Enhancing with " + promptLabel + "...");
 
         try
@@ -1413,7 +1411,7 @@ public partial class MainWindow : Window
             var enhanced = await service.EnhanceAsync(body, prompt);
             // Rows are only created after the call succeeds, so a failed enhance leaves no empty
             // transcript behind.
-            EnsureActiveTranscript(originalText);
+            EnsureActiveTranscript(body);
             var version = new TranscriptVersion
             {
                 TranscriptId = activeTranscriptId!.Value,
@@ -1436,7 +1434,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            SetTranscriptText(originalText);
+            SetTranscriptText(body);
             UpdateUiState(RecorderStatus.Error, "Enhance failed: " + ex.Message);
             LogError("Enhancement failed.", ex);
         }
