@@ -155,7 +155,7 @@ public partial class MainWindow : Window
             // sqrt curve so quiet speech still shows up; keep a tiny nonzero floor so the strip reads as "live".
             double v = Math.Sqrt(Math.Clamp(waveformLevels[i], 0f, 1f));
             // Heights run from 2 (silence) to 24 (full scale), matching the 24-pixel strip.
-            waveformBars[i].Height = 2 + (v * 22);
+            waveformBars[i].Height = 2 + (v * (WaveformHeight - 2));
         }
     }
 

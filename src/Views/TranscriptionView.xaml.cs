@@ -69,9 +69,9 @@ public partial class TranscriptionView : UserControl
         else
         {
             var missing = svc.ListMissingFiles();
-            // Reports "Not installed" when four files are missing; any other count is shown as
-            // incomplete.
-            StatusText.Text = missing.Count == 4
+            // Reports "Not installed" when every model file is missing; any other count is shown
+            // as incomplete.
+            StatusText.Text = missing.Count == SherpaParakeetProvider.RequiredFiles.Length
                 ? "Not installed"
                 : $"Incomplete ({missing.Count} file(s) missing)";
             StatusText.Foreground = (Brush)Application.Current.Resources["StatusAmberBrush"];
